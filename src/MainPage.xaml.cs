@@ -11,5 +11,12 @@ namespace Licensing
         {
             InitializeComponent();
         }
+
+        // Loads the chosen product's stored licence.
+        private void comboBox1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ComboBox comboBox = (ComboBox)sender;
+            ((LicensingViewModel)comboBox.DataContext).ProdctChangedCommand.Execute(comboBox.SelectedItem);
+        }
     }
 }

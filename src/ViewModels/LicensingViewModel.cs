@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
@@ -11,7 +12,7 @@ using EditableGridSettings.Configurations;
 using Licensing;
 using SilverlightCRMHelper;
 using SilverlightCRMHelper.Model;
-using SilverlightCRMHelper.MetaData;
+using AttributeCollection = SilverlightCRMHelper.Model.AttributeCollection;
 
 
 namespace Licensing.ViewModels
