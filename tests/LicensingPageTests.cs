@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Example;
 using Licensing.ViewModels;
 using Stubs;
@@ -113,6 +115,24 @@ namespace Licensing.Tests
             Choose(page, "Product A");
             Program.OnUiThread(() => { }); // the report is queued behind the work that failed
             Assert.Contains("throw new Error(\"Unhandled Error in Silverlight Application ", _hostingPage.ToString());
+        }
+
+        [Fact]
+        public void EachCrmCallReachesItsOwnCallbackOnTheSharedClient()
+        {
+            _crm.Add("lantebex_licensing", ("lantebex_name", "Product A"), ("lantebex_licensekey", ""), ("lantebex_licensedusers", 1));
+            _crm.Add("lantebex_licensing", ("lantebex_name", "Product B"), ("lantebex_licensekey", ""), ("lantebex_licensedusers", 3));
+            LicensingViewModel page = Program.Start(_address, new[] { "Product A", "Product B" });
+
+            // Both choices are in flight at once: only A's answer, reaching A's callback alone, warns.
+            Program.OnUiThread(() => { page.ProdctChangedCommand.Execute("Product A"); page.ProdctChangedCommand.Execute("Product B"); });
+            string messages = "";
+            SpinWait.SpinUntil(() =>
+            {
+                Program.OnUiThread(() => messages = _messages.ToString());
+                return messages.Contains("Licensed users limit exceeded");
+            }, 10000);
+            Assert.Single(Regex.Matches(messages, "Licensed users limit exceeded"));
         }
 
         [Fact]
