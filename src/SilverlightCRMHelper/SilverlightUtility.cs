@@ -12,9 +12,7 @@ namespace SilverlightCRMHelper
         /// </summary>
         public static OrganizationServiceClient GetSoapService()
         {
-            Uri source = Application.Current.Host.Source;
-            string organizationPath = source.AbsolutePath.Substring(0, source.AbsolutePath.IndexOf("/WebResources/"));
-            Uri serviceUrl = new Uri(source, organizationPath + "/XRMServices/2011/Organization.svc/web");
+            Uri serviceUrl = new Uri(Application.Current.Host.Source, "/" + ServerUtility.OrganizationName + "/XRMServices/2011/Organization.svc/web");
 
             var binding = new BasicHttpBinding(Uri.UriSchemeHttps.Equals(serviceUrl.Scheme) ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly)
             {

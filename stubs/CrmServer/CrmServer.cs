@@ -16,6 +16,7 @@ namespace Stubs
     public class CrmServer
     {
         private const string Services = "http://schemas.microsoft.com/xrm/2011/Contracts/Services";
+        private const string Actions = Services + "/IOrganizationService/";
         private const string Soap = "http://schemas.xmlsoap.org/soap/envelope/";
 
         private readonly HttpListener _listener = new HttpListener();
@@ -51,10 +52,10 @@ namespace Stubs
             try
             {
                 string action = context.Request.Headers["SOAPAction"].Trim('"');
-                operation = action.Substring((Services + "/IOrganizationService/").Length);
                 if (context.Request.HttpMethod != "POST" || !context.Request.Url.AbsolutePath.EndsWith("/XRMServices/2011/Organization.svc/web")
-                    || action != Services + "/IOrganizationService/" + operation)
+                    || !action.StartsWith(Actions))
                     throw new InvalidOperationException("Not an organization service request: " + action);
+                operation = action.Substring(Actions.Length);
                 XmlReader parameter = XDocument.Load(context.Request.InputStream).Descendants(XName.Get(operation, Services)).Elements().First().CreateReader();
                 lock (Entities)
                     result = Perform(operation, parameter);
