@@ -16,7 +16,7 @@ namespace Licensing
         private void comboBox1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ComboBox comboBox = (ComboBox)sender;
-            ((LicensingViewModel)comboBox.DataContext).ProdctChangedCommand.Execute(comboBox.SelectedItem);
+            ((LicensingViewModel)comboBox.DataContext).ProductChangedCommand.Execute(comboBox.SelectedItem);
         }
     }
 }

@@ -125,7 +125,7 @@ namespace Licensing.Tests
             LicensingViewModel page = Program.Start(_address, new[] { "Product A", "Product B" });
 
             // Both choices are in flight at once: only A's answer, reaching A's callback alone, warns.
-            Program.OnUiThread(() => { page.ProdctChangedCommand.Execute("Product A"); page.ProdctChangedCommand.Execute("Product B"); });
+            Program.OnUiThread(() => { page.ProductChangedCommand.Execute("Product A"); page.ProductChangedCommand.Execute("Product B"); });
             string messages = "";
             SpinWait.SpinUntil(() =>
             {
@@ -152,7 +152,7 @@ namespace Licensing.Tests
 
         private static void Choose(LicensingViewModel page, string product)
         {
-            Program.OnUiThread(() => page.ProdctChangedCommand.Execute(product));
+            Program.OnUiThread(() => page.ProductChangedCommand.Execute(product));
             Program.WaitUntilLoaded(page);
         }
 

@@ -523,7 +523,7 @@ namespace Licensing.ViewModels
             }
         }
 
-        public ICommand ProdctChangedCommand
+        public ICommand ProductChangedCommand
         {
             get { return new BaseCommand(SetLicenseKey, null); }
         }
