@@ -22,7 +22,7 @@ namespace Licensing.ViewModels
         #region Variables
 
         private int _licensedUsersCount;
-        private string _selectedItem;
+        private string _selectedProduct;
         private int usersCount;
         private string _isTrial;
         private string _licProd;
@@ -213,10 +213,10 @@ namespace Licensing.ViewModels
 
         public string SelectedProduct
         {
-            get { return _selectedItem; }
+            get { return _selectedProduct; }
             set
             {
-                _selectedItem = value;
+                _selectedProduct = value;
                 OnPropertyChanged(() => this.SelectedProduct);
             }
         }
@@ -239,13 +239,13 @@ namespace Licensing.ViewModels
         }
 
 
-        private void getRecordsCallBack(ObservableCollection<Entity> _entity)
+        private void getRecordsCallBack(ObservableCollection<Entity> entities)
         {
             ShowBusyIndicator = false;
-            if (_entity != null && _entity.Count > 0)
+            if (entities != null && entities.Count > 0)
             {
-                this.StrKey = _entity[0]["lantebex_licensekey"].ToString();
-                this.UsersCount = Convert.ToInt32(_entity[0]["lantebex_licensedusers"].ToString());
+                this.StrKey = entities[0]["lantebex_licensekey"].ToString();
+                this.UsersCount = Convert.ToInt32(entities[0]["lantebex_licensedusers"].ToString());
                 if (this.StrKey.Length < 14)
                 {
                     if (this.UsersCount < this.LicensedUsersCount)
@@ -295,26 +295,26 @@ namespace Licensing.ViewModels
             }
         }
 
-        private void retrieveUsersCallBack(ObservableCollection<Entity> _entitites)
+        private void retrieveUsersCallBack(ObservableCollection<Entity> entities)
         {
-            bool flag=false;
-            bool flag2 = false;
+            bool hasSupportUser=false;
+            bool hasDelegatedAdmin = false;
 
-            if (_entitites == null)
+            if (entities == null)
                 LicensedUsersCount = 0;
             else
             {
-                LicensedUsersCount = _entitites.Count;
-                foreach (var ent in _entitites.ToList<Entity>())
+                LicensedUsersCount = entities.Count;
+                foreach (var ent in entities.ToList<Entity>())
                 {
                     foreach (KeyValuePair<string, object> attr in ent.Attributes)
                     {
                         if (attr.Key == "fullname")
                         {
                             if(attr.Value.ToString()=="Support User")
-                                flag=true;
+                                hasSupportUser=true;
                             else if (attr.Value.ToString() == "Delegated Admin")
-                                flag2 = true;    
+                                hasDelegatedAdmin = true;    
                         }
                         if (attr.Key == "caltype")
                             if (((OptionSetValue)attr.Value).Value == 1)
@@ -332,7 +332,7 @@ namespace Licensing.ViewModels
                     }
                 }
                 
-                if(flag==true)
+                if(hasSupportUser==true)
                 {
                     LicensedUsersCount-=1;
                     _crmUserCount=LicensedUsersCount -1;
@@ -342,7 +342,7 @@ namespace Licensing.ViewModels
                     LicensedUsersCount = LicensedUsersCount;
                     _crmUserCount = LicensedUsersCount;
                 }
-                if(flag2==true)
+                if(hasDelegatedAdmin==true)
                 {
                     LicensedUsersCount-=1;
                     _crmUserCount=LicensedUsersCount-1;
@@ -390,10 +390,10 @@ namespace Licensing.ViewModels
             ShowBusyIndicator = false;
         }
 
-        private void retrieveSettingsCallback(ObservableCollection<Entity> _entitites)
+        private void retrieveSettingsCallback(ObservableCollection<Entity> entities)
         {
             //Check if license settings entity exists, if not create one
-            if (_entitites.Count == 0)
+            if (entities.Count == 0)
             {
                 Entity objEntity = CreateNewLicense();
                 this.Service.CreateCompleted += new EventHandler<CreateCompletedEventArgs>(service_CreateCompleted);
@@ -401,17 +401,17 @@ namespace Licensing.ViewModels
             }
             else
             {
-                Entity objEntity = UpdateLicenseEntity(_entitites);
+                Entity objEntity = UpdateLicenseEntity(entities);
                 this.Service.UpdateCompleted += new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(service_UpdateCompleted);
                 this.Service.UpdateAsync(objEntity);
             }
         }
 
-        private Entity UpdateLicenseEntity(ObservableCollection<Entity> _entitites)
+        private Entity UpdateLicenseEntity(ObservableCollection<Entity> entities)
         {
             Entity objEntity = new Entity();
-            objEntity.Id = _entitites[0].Id;
-            objEntity.LogicalName = _entitites[0].LogicalName;
+            objEntity.Id = entities[0].Id;
+            objEntity.LogicalName = entities[0].LogicalName;
 
             objEntity.Attributes = new AttributeCollection();            
             objEntity.Attributes.Add(new KeyValuePair<string, object>("lantebex_licensedusers", this.UsersCount));            
