@@ -260,7 +260,7 @@ namespace Licensing.ViewModels
         {
             var binding = new BasicHttpBinding(Uri.UriSchemeHttps.Equals(serviceUrl.Scheme) ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly)
             {
-                MaxReceivedMessageSize = 2147483647,
+                MaxReceivedMessageSize = int.MaxValue,
                 MaxBufferSize = int.MaxValue,
                 SendTimeout = TimeSpan.FromMinutes(10)
             };
