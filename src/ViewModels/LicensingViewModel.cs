@@ -305,7 +305,7 @@ namespace Licensing.ViewModels
             else
             {
                 LicensedUsersCount = entities.Count;
-                foreach (var ent in entities.ToList<Entity>())
+                foreach (var ent in entities.ToList())
                 {
                     foreach (KeyValuePair<string, object> attr in ent.Attributes)
                     {
@@ -359,7 +359,7 @@ namespace Licensing.ViewModels
             {
                 InstalledProducts.Add(key);
             }
-            SelectedProduct = Enumerable.FirstOrDefault<string>(InstalledProducts);
+            SelectedProduct = InstalledProducts.FirstOrDefault();
             ShowBusyIndicator = false;
         }
 
